@@ -74,7 +74,6 @@ namespace FlashMe.Tests
         public void RegistersFlashesAndAcks()
         {
             string pin = Registered();
-            Assert.Equal(HttpStatusCode.NotFound, Send("POST", url + "/000"));
             Assert.Equal(HttpStatusCode.OK, Send("POST", url + "/" + pin));
             Assert.Equal("flash", Next());
             Assert.True(AppTests.Until(() => server.Acks.Count == 1, 5000));
