@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Windows.Forms;
+using FlashServer;
 using Microsoft.Win32;
 using Xunit;
 
@@ -128,6 +130,34 @@ namespace FlashMe.Tests
                 Assert.True(Signals.Send(opts.Profile, "quit"));
                 Assert.True(Until(() => window.IsDisposed));
             }
+        }
+
+        [Fact]
+        public void OnlineWindowCopiesTheLinkAndAFlashWhitesOut()
+        {
+            int port = LinkTests.FreePort();
+            Server server = new Server(port);
+            server.Start();
+            Options opts = Options.Parse(new[] { "-dev", "http://localhost:" + port, "-mute" });
+            try
+            {
+                using (FlashMeApp app = new FlashMeApp(opts))
+                {
+                    MainWindow window = Application.OpenForms.OfType<MainWindow>().Single();
+                    Button copy = window.Controls.OfType<Button>().Single(b => b.Text == "Copia link");
+                    Assert.True(Until(() => copy.Enabled));
+                    copy.PerformClick();
+                    string link = Clipboard.GetText();
+                    Assert.Matches("^http://localhost:" + port + "/[0-9]+$", link);
+
+                    Assert.Equal(HttpStatusCode.OK, LinkTests.Send("POST", link));
+                    Assert.True(Until(() => Application.OpenForms.OfType<FlashForm>().Any()));
+
+                    Signals.Send(opts.Profile, "quit");
+                    Assert.True(Until(() => window.IsDisposed));
+                }
+            }
+            finally { server.Stop(); }
         }
     }
 }

@@ -53,7 +53,7 @@ namespace FlashMe.Tests
             return e;
         }
 
-        private static HttpStatusCode Send(string method, string address)
+        internal static HttpStatusCode Send(string method, string address)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(address);
             request.Method = method;
