@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
+using System.Net;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -143,6 +144,8 @@ namespace FlashMe
                 else
                 {
                     Log.Write("test link: " + (task.Exception == null ? null : task.Exception.GetBaseException().Message));
+                    WebException web = task.Exception == null ? null : task.Exception.GetBaseException() as WebException;
+                    if (web != null && web.Response != null) web.Response.Close();
                     window.ShowNotice("Server non raggiungibile.");
                 }
             }, TaskScheduler.FromCurrentSynchronizationContext());

@@ -79,12 +79,15 @@ namespace FlashMe
                 catch (WebException e) when (Status(e) == 401)
                 {
                     Log.Write("token rejected, new registration");
+                    e.Response.Close();
                     config.Set(null, null);
                     continue;               // re-register without the backoff
                 }
                 catch (Exception e)
                 {
                     if (!stopped && !paused) Log.Write("link: " + e.Message);
+                    WebException web = e as WebException;
+                    if (web != null && web.Response != null) web.Response.Close();
                 }
 
                 SetOnline(false);
@@ -184,7 +187,12 @@ namespace FlashMe
         private void Ack(string id)
         {
             try { Post("/api/ack", config.Token, json.Serialize(new Dictionary<string, object> { { "id", id } })); }
-            catch (Exception e) { Log.Write("ack: " + e.Message); }
+            catch (Exception e)
+            {
+                Log.Write("ack: " + e.Message);
+                WebException web = e as WebException;
+                if (web != null && web.Response != null) web.Response.Close();
+            }
         }
 
         // Claims a test ticket and gives the address to open in the browser.
